@@ -88,6 +88,8 @@ app.MapGet("/", () =>
     return Results.Content(html, "text/html");
 });
 
+app.MapGet("/login.html", () => Results.Content(LoginHtml(), "text/html"));
+
 app.MapGet("/api/data", (HttpRequest request) =>
 {
     var (company, companyError) = GetCompanyContext(store, request);
@@ -701,6 +703,8 @@ td strong{color:var(--brand);font-weight:950}
   </div>
 </div>
 <script>
+if (!localStorage.getItem('tlc_token')) location.href='login.html';
+function auth(headers){ return {...headers, 'X-Company-Token': localStorage.getItem('tlc_token') || ''}; }
 let lastData = null;
 let deviceOptions = [];
 let menuOpen=false;
@@ -709,7 +713,7 @@ const companyMenuIsEmbedded = companyMenuInitialSearch.get('embedded') === '1' |
 async function load() {
   try {
     const results = await Promise.allSettled([
-      fetch('/api/data',{limit:1}),
+      fetch('/api/data',{headers:auth()}),
       fetch('/api/devices/used')
     ]);
     if (results[0].status !== 'fulfilled') throw results[0].reason || new Error('No data');
@@ -831,14 +835,97 @@ async function saveCompanySettings(){
   const email=(id('coEmail')?.value||'').trim();
   const vehicleType=(id('coVehicleType')?.value||'').trim();
   if(!name){ alert('Company name is required.'); return; }
-  const res=await fetch('/api/company',{method:'PUT',headers:{'Content-Type':'application/json'},body:JSON.stringify({name,email,vehicleType})});
+  const res=await fetch('/api/company',{method:'PUT',headers:auth({'Content-Type':'application/json'}),body:JSON.stringify({name,email,vehicleType})});
   const result=await res.json().catch(()=>({}));
   if(!res.ok){ alert(result.error||'Could not save.'); return; }
   alert('Company settings saved.');
   load();
 }
+async function saveDevice(){
+  const vehicleType=(id('vehicleType')?.value||'').trim();
+  const maxSpeedKmh=Number(id('maxSpeed')?.value)||80;
+  const res=await fetch('/api/devices',{method:'POST',headers:auth({'Content-Type':'application/json'}),body:JSON.stringify({vehicleType,maxSpeedKmh})});
+  const result=await res.json().catch(()=>({}));
+  if(!res.ok||!result.ok){ alert(result.error||'Could not save the device.'); return; }
+  await load();
+  const device=(lastData?.devices||[]).find(d=>d.id===result.id);
+  alert('Device saved. Pairing code for the driver\'s phone: '+(device?.pairCode||'-'));
+}
+async function rotateCode(){
+  if(!lastData?.company?.id) return;
+  const admin=prompt('Admin token');
+  if(!admin) return;
+  const res=await fetch('/api/companies/rotate-code',{method:'POST',headers:{'Content-Type':'application/json','X-Admin-Token':admin},body:JSON.stringify({companyId:lastData.company.id})});
+  const result=await res.json().catch(()=>({}));
+  if(!res.ok){ alert(result.error||'Could not make a new code ('+res.status+').'); return; }
+  alert('New company code: '+result.connectionCode);
+  load();
+}
 load();
 setInterval(load,5000);
+</script>
+</body>
+</html>
+""";
+}
+
+static string LoginHtml()
+{
+    return """
+<!doctype html>
+<html>
+<head>
+<meta charset="utf-8">
+<meta name="viewport" content="width=device-width,initial-scale=1">
+<meta name="color-scheme" content="light">
+<title>5x-control Cloud - Sign in</title>
+<link rel="icon" type="image/png" href="/icon.png">
+<style>
+:root{--brand:#ff6a00;--brand-dark:#FF5603;--ink:#43413f;--muted:#7a756f;--panel:#fffdf9;--line:#d9d6cd;--danger:#b04f3a;--shadow:0 10px 28px rgba(67,65,63,.13)}
+*{box-sizing:border-box}
+body{margin:0;min-height:100vh;display:grid;place-items:center;background:linear-gradient(180deg,#f2f1ed 0,#eeeee9 50%,#e9e8e3 100%);color:var(--ink);font:15px system-ui,-apple-system,Segoe UI,Arial,sans-serif}
+.card{width:min(420px,calc(100% - 28px));background:var(--panel);border:1px solid var(--line);border-top:4px solid var(--brand);border-radius:18px;padding:24px;box-shadow:var(--shadow)}
+h1{font-size:22px;margin:0 0 6px;font-weight:950}
+label{display:block;margin:14px 0 6px;font-size:12px;text-transform:uppercase;letter-spacing:.08em;color:var(--muted);font-weight:950}
+input{width:100%;border:1px solid var(--line);border-radius:10px;padding:11px 14px;background:var(--panel);color:var(--ink);font-size:14px}
+button{margin-top:10px;width:100%;background:var(--brand);color:#fff;border:1px solid var(--brand-dark);border-radius:12px;padding:12px 14px;font-weight:900;cursor:pointer}
+#message{margin-top:14px;font-size:13px;color:var(--muted)}
+#message.error{color:var(--danger)}
+</style>
+</head>
+<body>
+<div class="card">
+  <h1>Sign in</h1>
+  <label for="email">Email</label>
+  <input id="email" type="email" autocomplete="email">
+  <button type="button" onclick="requestCode()">Email me a login code</button>
+  <label for="code">Login code</label>
+  <input id="code" inputmode="numeric" autocomplete="one-time-code">
+  <button type="button" onclick="verifyCode()">Sign in</button>
+  <div id="message"></div>
+</div>
+<script>
+function value(name){ return document.getElementById(name).value.trim(); }
+function show(text, error){ const node=document.getElementById('message'); node.textContent=text; node.className=error?'error':''; }
+async function post(path, body){
+  const res=await fetch(path,{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify(body)});
+  const result=await res.json().catch(()=>({}));
+  if(!res.ok||!result.ok) throw new Error(result.error||'Request failed ('+res.status+').');
+  return result;
+}
+async function requestCode(){
+  try { show((await post('/api/auth/request',{email:value('email')})).message); } catch(err) { show(err.message,true); }
+}
+async function verifyCode(){
+  try {
+    const result=await post('/api/auth/verify',{email:value('email'),code:value('code')});
+    localStorage.setItem('tlc_token',result.token);
+    localStorage.setItem('tlc_company_id',result.company.id);
+    localStorage.setItem('tlc_company',JSON.stringify(result.company));
+    localStorage.setItem('tlc_session',JSON.stringify({token:result.token,companyId:result.company.id}));
+    location.href='/';
+  } catch(err) { show(err.message,true); }
+}
 </script>
 </body>
 </html>

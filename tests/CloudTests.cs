@@ -208,4 +208,16 @@ public class CloudTests
         (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         Assert.False(data.GetProperty("ok").GetBoolean());
     }
+
+    [Fact]
+    public async Task ServesTheSignInPageAndTheIcon()
+    {
+        using var cloud = new Cloud();
+        using var page = await cloud.Client.GetAsync("/login.html");
+        Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("/api/auth/verify", await page.Content.ReadAsStringAsync());
+        using var icon = await cloud.Client.GetAsync("/icon.png");
+        Assert.Equal("image/png", icon.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await icon.Content.ReadAsByteArrayAsync())[..4]);
+    }
 }
