@@ -238,7 +238,8 @@ app.MapPost("/api/checkout/session", async (HttpRequest request) =>
             new("cancel_url",$"{baseUrl}/?checkout=cancel"),
             new("line_items[0][price]",priceId), new("line_items[0][quantity]","1")
         };
-        var response = await http.PostAsync("https://api.stripe.com/v1/checkout/sessions",
+        var stripeApi = Environment.GetEnvironmentVariable("STRIPE_API_URL") ?? "https://api.stripe.com";
+        var response = await http.PostAsync($"{stripeApi.TrimEnd('/')}/v1/checkout/sessions",
             new FormUrlEncodedContent(form));
         var body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode) return Results.BadRequest(new { ok = false, error = body });
@@ -270,12 +271,13 @@ app.MapPost("/api/stripe/webhook", async (HttpRequest request) =>
             ? s.GetString() ?? "" : obj.TryGetProperty("id", out var sid) ? sid.GetString() ?? "" : "";
         var rawStatus = obj.TryGetProperty("status", out var st) && st.ValueKind == JsonValueKind.String
             ? st.GetString() ?? "" : "active";
-        var status = rawStatus is "active" or "trialing" ? "active" : "paused";
+        var status = rawStatus is "active" or "trialing" or "complete" or "paid" ? "active" : "paused";
         if (!string.IsNullOrWhiteSpace(customerId))
         {
             var company = store.FindCompanyByStripeCustomerId(customerId)
                           ?? store.FindCompanyByStripeSubscriptionId(subscriptionId);
-            if (company != null) store.UpdateBilling(company.Id, subscriptionId, status);
+            var companyId = company?.Id ?? (obj.TryGetProperty("client_reference_id", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null);
+            if (companyId != null) store.UpdateBilling(companyId, subscriptionId, status, customerId);
         }
         return Results.Ok(new { ok = true });
     }

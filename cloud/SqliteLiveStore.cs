@@ -67,9 +67,10 @@ sealed class SqliteLiveStore
         Execute("update companies set name = @name, email = @email, updated_at = @now where id = @id",
             ("@name", name.Trim()), ("@email", email.Trim()), ("@now", Now()), ("@id", companyId));
 
-    public void UpdateBilling(string companyId, string subscriptionId, string status) =>
-        Execute("update companies set stripe_subscription_id = @sub, subscription_status = @status, updated_at = @now where id = @id",
-            ("@sub", subscriptionId), ("@status", status), ("@now", Now()), ("@id", companyId));
+    public void UpdateBilling(string companyId, string subscriptionId, string status, string customerId) =>
+        Execute(@"update companies set stripe_subscription_id = @sub, stripe_customer_id = @customer, subscription_status = @status,
+                  updated_at = @now where id = @id",
+            ("@sub", subscriptionId), ("@customer", customerId), ("@status", status), ("@now", Now()), ("@id", companyId));
 
     public object Snapshot(string companyId)
     {
