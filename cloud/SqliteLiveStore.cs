@@ -89,7 +89,7 @@ sealed class SqliteLiveStore
     {
         var company = QueryCompany("select * from companies where id = @v", companyId)
             ?? throw new InvalidOperationException("Company not found.");
-        var activeCount = QueryDevices("select * from devices where company_id = @v and active = 1", companyId).Count;
+        var activeCount = (long)Scalar("select count(*) from devices where company_id = @v and active = 1", companyId)!;
         if (company.SubscriptionStatus != "active" || activeCount >= company.VehicleLimit)
             throw new InvalidOperationException($"You have reached the vehicle limit of the {company.Plan} plan.");
         var id = Guid.NewGuid().ToString();
