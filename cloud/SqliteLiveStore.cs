@@ -74,7 +74,7 @@ sealed class SqliteLiveStore
 
     public object Snapshot(string companyId)
     {
-        var company = QueryCompany("select * from companies where id = @v", companyId);
+        var company = CompanyById(companyId);
         var devices = QueryDevices("select * from devices where company_id = @v order by created_at", companyId).Select(d => new
         {
             d.Id, d.PairCode, d.Phone, d.DriverName, d.Vehicle, d.VehicleType, d.MaxSpeedKmh, d.Color, d.Active, d.AuthToken,
@@ -87,7 +87,7 @@ sealed class SqliteLiveStore
 
     public string AddDevice(string companyId, string? phone, string? driverName, string? vehicle, string? vehicleType, int maxSpeedKmh)
     {
-        var company = QueryCompany("select * from companies where id = @v", companyId)
+        var company = CompanyById(companyId)
             ?? throw new InvalidOperationException("Company not found.");
         var activeCount = (long)Scalar("select count(*) from devices where company_id = @v and active = 1", companyId)!;
         if (company.SubscriptionStatus != "active" || activeCount >= company.VehicleLimit)
@@ -193,8 +193,10 @@ sealed class SqliteLiveStore
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         Execute("insert into sessions (token, company_id, created_at) values (@token, @company, @now)",
             ("@token", token), ("@company", companyId), ("@now", Now()));
-        return (true, "", QueryCompany("select * from companies where id = @v", companyId), token);
+        return (true, "", CompanyById(companyId), token);
     }
+
+    private Company? CompanyById(string companyId) => QueryCompany("select * from companies where id = @v", companyId);
 
     private string? CompanyIdForEmail(string email) =>
         Scalar("select company_id from users where email = @v union all select id from companies where lower(email) = @v limit 1", email) as string;
