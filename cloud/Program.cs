@@ -90,6 +90,8 @@ app.MapGet("/", () =>
 
 app.MapGet("/login.html", () => Results.Content(LoginHtml(), "text/html"));
 
+app.MapGet("/api/menu", () => Results.Json(new[] { new { label = "Logout" } }));
+
 app.MapGet("/api/data", (HttpRequest request) =>
 {
     var (company, companyError) = GetCompanyContext(store, request);

@@ -82,7 +82,7 @@ sealed class SqliteLiveStore
             effectiveStatus = string.IsNullOrEmpty(d.BrowserDeviceId) ? "unpaired"
                 : d.LastSeen > DateTime.UtcNow.AddMinutes(-2) ? "online" : "offline"
         }).ToList();
-        return new { ok = true, company, devices };
+        return new { ok = true, company, devices, vehicles = devices.Where(d => d.Active).ToList() };
     }
 
     public string AddDevice(string companyId, string? phone, string? driverName, string? vehicle, string? vehicleType, int maxSpeedKmh)

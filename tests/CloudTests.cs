@@ -128,6 +128,7 @@ public class CloudTests
         var device = data.GetProperty("devices")[0];
         Assert.Equal(("600111222", "Ana", "unpaired"), (device.GetProperty("phone").GetString(), device.GetProperty("driverName").GetString(), device.GetProperty("effectiveStatus").GetString()));
         Assert.Matches(@"^\d{6}$", device.GetProperty("pairCode").GetString());
+        Assert.Equal(id, data.GetProperty("vehicles")[0].GetProperty("id").GetString());
 
         (status, _) = await cloud.Call(Put, "/api/devices", change, Code(code));
         Assert.Equal(HttpStatusCode.OK, status);
