@@ -154,7 +154,7 @@ app.MapPost("/api/companies/rotate-code", async (HttpRequest request) =>
 // Browser dashboard saving a device after pairing.
 app.MapPost("/api/devices", async (HttpRequest request) =>
 {
-    var (company, companyError) = GetCompanyContext(store, request);
+    var (company, companyError) = GetCompanyContext(store, request, allowCode: false);
     if (company == null) return Results.Json(new { ok = false, error = companyError }, jsonOptions);
 
     try
@@ -171,7 +171,7 @@ app.MapPost("/api/devices", async (HttpRequest request) =>
 
 app.MapPut("/api/devices", async (HttpRequest request) =>
 {
-    var (company, companyError) = GetCompanyContext(store, request);
+    var (company, companyError) = GetCompanyContext(store, request, allowCode: false);
     if (company == null) return Results.Json(new { ok = false, error = companyError }, jsonOptions);
 
     try
@@ -188,7 +188,7 @@ app.MapPut("/api/devices", async (HttpRequest request) =>
 
 app.MapPost("/api/devices/delete", async (HttpRequest request) =>
 {
-    var (company, companyError) = GetCompanyContext(store, request);
+    var (company, companyError) = GetCompanyContext(store, request, allowCode: false);
     if (company == null) return Results.Json(new { ok = false, error = companyError }, jsonOptions);
 
     try
@@ -205,7 +205,7 @@ app.MapPost("/api/devices/delete", async (HttpRequest request) =>
 
 app.MapPut("/api/company", async (HttpRequest request) =>
 {
-    var (company, companyError) = GetCompanyContext(store, request);
+    var (company, companyError) = GetCompanyContext(store, request, allowCode: false);
     if (company == null) return Results.Json(new { ok = false, error = companyError }, jsonOptions);
     try
     {
@@ -321,7 +321,7 @@ app.MapPost("/api/driver/heartbeat", async (HttpRequest request) =>
 Console.WriteLine($"5x-control cloud dashboard running on port {port}");
 app.Run();
 
-(Company company, string error) GetCompanyContext(SqliteLiveStore store, HttpRequest request)
+(Company company, string error) GetCompanyContext(SqliteLiveStore store, HttpRequest request, bool allowCode = true)
 {
     var token = request.Headers.TryGetValue("X-Company-Token", out var tokenHeader)
         ? tokenHeader.ToString()
@@ -338,7 +338,7 @@ app.Run();
         : request.Query["company_code"].ToString();
 
     var requireLogin = string.Equals(Environment.GetEnvironmentVariable("REQUIRE_COMPANY_LOGIN"), "true", StringComparison.OrdinalIgnoreCase);
-    if (!requireLogin && !string.IsNullOrWhiteSpace(legacyCode))
+    if (!requireLogin && allowCode && !string.IsNullOrWhiteSpace(legacyCode))
     {
         var company = store.FindCompanyByCode(legacyCode);
         if (company != null) return (company, "");
@@ -622,6 +622,14 @@ td strong{color:var(--brand);font-weight:950}
     <div class="card full">
       <h2>Devices</h2>
       <div class="muted" id="devices">Loading...</div>
+      <div class="table-wrap" style="margin-top:12px">
+        <table>
+          <thead>
+            <tr><th>Phone</th><th>Driver</th><th>Vehicle</th><th>Type</th><th>Status</th><th>Last seen</th><th>Latitude</th><th>Longitude</th><th>Speed</th></tr>
+          </thead>
+          <tbody id="entries"></tbody>
+        </table>
+      </div>
       <div class="field">
         <label>Vehicle type</label>
         <select id="vehicleType" style="width:100%;border:1px solid var(--line);border-radius:10px;padding:11px 14px;background:var(--panel);color:var(--ink);font-size:14px">

@@ -7,6 +7,7 @@ public class CloudTests
 {
     private static readonly HttpMethod Post = HttpMethod.Post, Put = HttpMethod.Put, Get = HttpMethod.Get;
     private static (string, string) Code(string code) => ("X-Company-Code", code);
+    private static (string, string) Token(string token) => ("X-Company-Token", token);
 
     [Fact]
     public void UserToolCreatesChecksResetsAndListsUsers()
@@ -111,18 +112,21 @@ public class CloudTests
     public async Task DevicesStayWithinThePlanAndTheirCompany()
     {
         using var cloud = new Cloud();
-        var (_, code) = await cloud.NewCompany("Acme");
-        var (_, other) = await cloud.NewCompany("Other");
-        var (_, added) = await cloud.Call(Post, "/api/devices", new { phone = " 600111222 ", driverName = "Ana", vehicle = "V-1", vehicleType = "van", maxSpeedKmh = 90 }, Code(code));
+        var (acme, code) = await cloud.NewCompany("Acme");
+        var (otherId, _) = await cloud.NewCompany("Other");
+        var (token, other) = (Token(cloud.Token(acme)), Token(cloud.Token(otherId)));
+        var (_, byCode) = await cloud.Call(Post, "/api/devices", new { phone = "600111222" }, Code(code));
+        Assert.Equal("Company login required.", byCode.GetProperty("error").GetString());
+        var (_, added) = await cloud.Call(Post, "/api/devices", new { phone = " 600111222 ", driverName = "Ana", vehicle = "V-1", vehicleType = "van", maxSpeedKmh = 90 }, token);
         var id = added.GetProperty("id").GetString()!;
-        var (status, refused) = await cloud.Call(Post, "/api/devices", new { phone = "600333444" }, Code(code));
+        var (status, refused) = await cloud.Call(Post, "/api/devices", new { phone = "600333444" }, token);
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Contains("vehicle limit", refused.GetProperty("error").GetString());
 
         var change = new { id, phone = "600999888", driverName = " Eva ", vehicle = "V-2", vehicleType = "truck", maxSpeedKmh = 70 };
-        (status, _) = await cloud.Call(Put, "/api/devices", change, Code(other));
+        (status, _) = await cloud.Call(Put, "/api/devices", change, other);
         Assert.Equal(HttpStatusCode.NotFound, status);
-        (status, _) = await cloud.Call(Post, "/api/devices/delete", new { id }, Code(other));
+        (status, _) = await cloud.Call(Post, "/api/devices/delete", new { id }, other);
         Assert.Equal(HttpStatusCode.NotFound, status);
         var (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         var device = data.GetProperty("devices")[0];
@@ -130,17 +134,17 @@ public class CloudTests
         Assert.Matches(@"^\d{6}$", device.GetProperty("pairCode").GetString());
         Assert.Equal(id, data.GetProperty("vehicles")[0].GetProperty("id").GetString());
 
-        (status, _) = await cloud.Call(Put, "/api/devices", change, Code(code));
+        (status, _) = await cloud.Call(Put, "/api/devices", change, token);
         Assert.Equal(HttpStatusCode.OK, status);
         (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         device = data.GetProperty("devices")[0];
         Assert.Equal(("Eva", "truck", 70), (device.GetProperty("driverName").GetString(), device.GetProperty("vehicleType").GetString(), device.GetProperty("maxSpeedKmh").GetInt32()));
 
-        (status, _) = await cloud.Call(Post, "/api/devices/delete", new { id }, Code(code));
+        (status, _) = await cloud.Call(Post, "/api/devices/delete", new { id }, token);
         Assert.Equal(HttpStatusCode.OK, status);
         (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         Assert.Equal(0, data.GetProperty("devices").GetArrayLength());
-        (status, _) = await cloud.Call(Post, "/api/devices", new { phone = "600333444" }, Code(code));
+        (status, _) = await cloud.Call(Post, "/api/devices", new { phone = "600333444" }, token);
         Assert.Equal(HttpStatusCode.OK, status);
     }
 
@@ -148,8 +152,10 @@ public class CloudTests
     public async Task CompanyDetailsAreSaved()
     {
         using var cloud = new Cloud();
-        var (_, code) = await cloud.NewCompany("Acme");
-        var (status, _) = await cloud.Call(Put, "/api/company", new { name = " Acme Freight ", email = "ops@acme.test" }, Code(code));
+        var (id, code) = await cloud.NewCompany("Acme");
+        var (_, byCode) = await cloud.Call(Put, "/api/company", new { name = "Other name" }, Code(code));
+        Assert.False(byCode.GetProperty("ok").GetBoolean());
+        var (status, _) = await cloud.Call(Put, "/api/company", new { name = " Acme Freight ", email = "ops@acme.test" }, Token(cloud.Token(id)));
         Assert.Equal(HttpStatusCode.OK, status);
         var (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         Assert.Equal("Acme Freight", data.GetProperty("company").GetProperty("name").GetString());
@@ -161,7 +167,7 @@ public class CloudTests
     {
         using var cloud = new Cloud();
         var (id, code) = await cloud.NewCompany("Acme");
-        await cloud.Call(Post, "/api/devices", new { phone = "600111222", driverName = "Ana", vehicle = "V-1" }, Code(code));
+        await cloud.Call(Post, "/api/devices", new { phone = "600111222", driverName = "Ana", vehicle = "V-1" }, Token(cloud.Token(id)));
         var (_, data) = await cloud.Call(Get, "/api/data", null, Code(code));
         var pairCode = data.GetProperty("devices")[0].GetProperty("pairCode").GetString();
 
@@ -211,9 +217,10 @@ public class CloudTests
     }
 
     [Fact]
-    public async Task ServesTheSignInPageAndTheIcon()
+    public async Task ServesTheDashboardTheSignInPageAndTheIcon()
     {
         using var cloud = new Cloud();
+        Assert.Contains("<tbody id=\"entries\">", await cloud.Client.GetStringAsync("/"));
         using var page = await cloud.Client.GetAsync("/login.html");
         Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
         Assert.Contains("/api/auth/verify", await page.Content.ReadAsStringAsync());
