@@ -312,13 +312,15 @@ internal sealed class ControlCenterWindow : Window
             await browser.EnsureCoreWebView2Async(environment);
             browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
             browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
-            // Pre-grants the microphone for the panel origin; the handler below also allows
-            // microphone prompts that arrive from any other page.
+            // Pre-grants the microphone for the panel origin; the handler below allows microphone
+            // prompts from that origin alone and leaves other pages to the default prompt.
             await browser.CoreWebView2.Profile.SetPermissionStateAsync(
                 CoreWebView2PermissionKind.Microphone, panelUrl, CoreWebView2PermissionState.Allow);
             browser.CoreWebView2.PermissionRequested += (_, eventArgs) =>
             {
-                if (eventArgs.PermissionKind == CoreWebView2PermissionKind.Microphone) eventArgs.State = CoreWebView2PermissionState.Allow;
+                if (eventArgs.PermissionKind == CoreWebView2PermissionKind.Microphone &&
+                    new Uri(eventArgs.Uri).GetLeftPart(UriPartial.Authority) == new Uri(panelUrl).GetLeftPart(UriPartial.Authority))
+                    eventArgs.State = CoreWebView2PermissionState.Allow;
             };
             browser.CoreWebView2.WebMessageReceived += (_, eventArgs) =>
             {

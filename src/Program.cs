@@ -97,55 +97,58 @@ app.MapGet("/api/company", () =>
     var devices = LoadDevices();
     return Results.Ok(new { company, activeVehicles = devices.Count(item => item.Active), configuredVehicles = devices.Count });
 });
-app.MapGet("/api/devices", () => Results.Ok(new { devices = LoadDevices() }));
-app.MapGet("/api/live", () => Results.Ok(new { locations = live.Values }));
-app.MapGet("/api/history", (int? limit) => Results.Ok(new { locations = ReadHistory(Math.Clamp(limit ?? 500, 1, 5000)) }));
+app.MapGet("/api/devices", () => Results.Ok(new { devices = LoadDevices() })).AddEndpointFilter(LocalOnly);
+app.MapGet("/api/live", () => Results.Ok(new { locations = live.Values })).AddEndpointFilter(LocalOnly);
+app.MapGet("/api/history", (int? limit) => Results.Ok(new { locations = ReadHistory(Math.Clamp(limit ?? 500, 1, 5000)) })).AddEndpointFilter(LocalOnly);
 app.MapGet("/api/overspeed", () => Results.Ok(new
 {
     events = ReadHistory(5000).Where(item => item.Speeding)
-}));
+})).AddEndpointFilter(LocalOnly);
 // Cierra el panel principal y la aplicación completa de Windows.
 app.MapPost("/api/shutdown", () =>
 {
     if (mainWindow is { IsDisposed: false } window)
         window.Dispatcher.InvokeAsync(window.Close);
     return Results.Ok(new { ok = true });
-});
+}).AddEndpointFilter(LocalOnly);
 app.MapPost("/api/devices", (DeviceInput input) =>
 {
-    var devices = LoadDevices();
-    var company = LoadCompany();
-    var activeCount = devices.Count(item => item.Active);
-    if (company.SubscriptionStatus != "active" || activeCount >= company.VehicleLimit)
+    lock (fileLock)
     {
-        return Results.Json(new
+        var devices = LoadDevices();
+        var company = LoadCompany();
+        var activeCount = devices.Count(item => item.Active);
+        if (company.SubscriptionStatus != "active" || activeCount >= company.VehicleLimit)
         {
-            ok = false,
-            error = $"Has alcanzado el limite de vehiculos del plan {company.Plan}.",
-            limitReached = true,
-            plan = company.Plan,
-            vehicleLimit = company.VehicleLimit
-        }, statusCode: 403);
+            return Results.Json(new
+            {
+                ok = false,
+                error = $"Has alcanzado el limite de vehiculos del plan {company.Plan}.",
+                limitReached = true,
+                plan = company.Plan,
+                vehicleLimit = company.VehicleLimit
+            }, statusCode: 403);
+        }
+        var pairCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
+        while (devices.Any(item => item.PairCode == pairCode)) pairCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
+        var device = new Device
+        {
+            Id = Guid.NewGuid().ToString(),
+            PairCode = pairCode,
+            Phone = input.Phone.Trim(),
+            DriverName = input.DriverName.Trim(),
+            Vehicle = input.Vehicle.Trim(),
+            VehicleType = NormalizeVehicleType(input.VehicleType),
+            MaxSpeedKmh = input.MaxSpeedKmh,
+            Active = true,
+            Color = vehicleColors.FirstOrDefault(color => devices.All(item => item.Color != color)) ?? vehicleColors[devices.Count % vehicleColors.Length],
+            CreatedAt = DateTime.UtcNow
+        };
+        devices.Add(device);
+        SaveDevices(devices);
+        return Results.Created("/api/devices", new { ok = true, device });
     }
-    var pairCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
-    while (devices.Any(item => item.PairCode == pairCode)) pairCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
-    var device = new Device
-    {
-        Id = Guid.NewGuid().ToString(),
-        PairCode = pairCode,
-        Phone = input.Phone.Trim(),
-        DriverName = input.DriverName.Trim(),
-        Vehicle = input.Vehicle.Trim(),
-        VehicleType = NormalizeVehicleType(input.VehicleType),
-        MaxSpeedKmh = input.MaxSpeedKmh,
-        Active = true,
-        Color = vehicleColors.FirstOrDefault(color => devices.All(item => item.Color != color)) ?? vehicleColors[devices.Count % vehicleColors.Length],
-        CreatedAt = DateTime.UtcNow
-    };
-    devices.Add(device);
-    SaveDevices(devices);
-    return Results.Created("/api/devices", new { ok = true, device });
-});
+}).AddEndpointFilter(LocalOnly);
 
 app.MapPost("/api/company/update", (CompanyUpdate input) =>
 {
@@ -154,7 +157,7 @@ app.MapPost("/api/company/update", (CompanyUpdate input) =>
     company.Email = input.Email.Trim();
     SaveCompany(company);
     return Results.Ok(new { ok = true, company });
-});
+}).AddEndpointFilter(LocalOnly);
 app.MapPost("/api/company/plan", (PlanUpdate input) =>
 {
     var plan = input.Plan.Trim().ToLowerInvariant();
@@ -187,60 +190,72 @@ app.MapPost("/api/company/plan", (PlanUpdate input) =>
 
 app.MapPost("/api/devices/update", (DeviceUpdate input) =>
 {
-    var devices = LoadDevices();
-    var device = devices.FirstOrDefault(item => item.Id == input.Id);
-    if (device == null) return Results.NotFound(new { ok = false, error = "Conductor no encontrado" });
-    device.Phone = input.Phone.Trim();
-    device.DriverName = input.DriverName.Trim();
-    device.Vehicle = input.Vehicle.Trim();
-    device.VehicleType = NormalizeVehicleType(input.VehicleType);
-    device.MaxSpeedKmh = input.MaxSpeedKmh;
-    device.UpdatedAt = DateTime.UtcNow;
-    SaveDevices(devices);
-    return Results.Ok(new { ok = true, device });
-});
+    lock (fileLock)
+    {
+        var devices = LoadDevices();
+        var device = devices.FirstOrDefault(item => item.Id == input.Id);
+        if (device == null) return Results.NotFound(new { ok = false, error = "Conductor no encontrado" });
+        device.Phone = input.Phone.Trim();
+        device.DriverName = input.DriverName.Trim();
+        device.Vehicle = input.Vehicle.Trim();
+        device.VehicleType = NormalizeVehicleType(input.VehicleType);
+        device.MaxSpeedKmh = input.MaxSpeedKmh;
+        device.UpdatedAt = DateTime.UtcNow;
+        SaveDevices(devices);
+        return Results.Ok(new { ok = true, device });
+    }
+}).AddEndpointFilter(LocalOnly);
 app.MapPost("/api/devices/delete", (DeviceDelete input) =>
 {
-    var devices = LoadDevices();
-    var device = devices.FirstOrDefault(item => item.Id == input.Id);
-    if (device == null) return Results.NotFound(new { ok = false, error = "Conductor no encontrado" });
-    devices.Remove(device);
-    SaveDevices(devices);
-    live.TryRemove(device.Id, out _);
-    return Results.Ok(new { ok = true });
-});
+    lock (fileLock)
+    {
+        var devices = LoadDevices();
+        var device = devices.FirstOrDefault(item => item.Id == input.Id);
+        if (device == null) return Results.NotFound(new { ok = false, error = "Conductor no encontrado" });
+        devices.Remove(device);
+        SaveDevices(devices);
+        live.TryRemove(device.Id, out _);
+        return Results.Ok(new { ok = true });
+    }
+}).AddEndpointFilter(LocalOnly);
 
 app.MapPost("/api/pair", (PairInput input) =>
 {
-    var company = LoadCompany();
-    if (!string.Equals(company.ConnectionCode, input.CompanyCode.Trim(), StringComparison.OrdinalIgnoreCase))
-        return Results.BadRequest(new { ok = false, error = "Numero de empresa incorrecto" });
-    var devices = LoadDevices();
-    var device = devices.FirstOrDefault(item => item.PairCode == input.PairCode.Trim());
-    if (device == null) return Results.NotFound(new { ok = false, error = "Codigo de enlace no encontrado" });
-    if (!device.Active)
-        return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
-    if (!string.IsNullOrWhiteSpace(device.Phone) && device.Phone != input.Phone.Trim())
-        return Results.BadRequest(new { ok = false, error = "El telefono no coincide con el registrado" });
-    device.BrowserDeviceId = input.BrowserDeviceId.Trim();
-    device.AuthToken = CreateAuthToken();
-    device.PairedAt = DateTime.UtcNow;
-    SaveDevices(devices);
-    return Results.Ok(new { ok = true, companyId = company.Id, companyName = company.Name, device, authToken = device.AuthToken });
+    lock (fileLock)
+    {
+        var company = LoadCompany();
+        if (!string.Equals(company.ConnectionCode, input.CompanyCode.Trim(), StringComparison.OrdinalIgnoreCase))
+            return Results.BadRequest(new { ok = false, error = "Numero de empresa incorrecto" });
+        var devices = LoadDevices();
+        var device = devices.FirstOrDefault(item => item.PairCode == input.PairCode.Trim());
+        if (device == null) return Results.NotFound(new { ok = false, error = "Codigo de enlace no encontrado" });
+        if (!device.Active)
+            return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
+        if (!string.IsNullOrWhiteSpace(device.Phone) && device.Phone != input.Phone.Trim())
+            return Results.BadRequest(new { ok = false, error = "El telefono no coincide con el registrado" });
+        device.BrowserDeviceId = input.BrowserDeviceId.Trim();
+        device.AuthToken = CreateAuthToken();
+        device.PairedAt = DateTime.UtcNow;
+        SaveDevices(devices);
+        return Results.Ok(new { ok = true, companyId = company.Id, companyName = company.Name, device, authToken = device.AuthToken });
+    }
 });
 
 app.MapPost("/api/heartbeat", (HttpRequest request, HeartbeatInput input) =>
 {
     try
     {
-    var devices = LoadDevices();
-    var device = devices.FirstOrDefault(item => item.BrowserDeviceId == input.BrowserDeviceId.Trim());
-    if (device == null) return Results.BadRequest(new { ok = false, error = "Telefono no enlazado con el programa" });
-    if (!IsAuthorized(request, device)) return Results.Json(new { ok = false, error = "Acceso del telefono no autorizado. Vuelve a enlazarlo." }, statusCode: 401);
-    if (!device.Active) return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
-    device.LastSeen = DateTime.UtcNow;
-    SaveDevices(devices);
-    return Results.Ok(new { ok = true, deviceId = device.Id, utc = DateTime.UtcNow });
+        lock (fileLock)
+        {
+            var devices = LoadDevices();
+            var device = devices.FirstOrDefault(item => item.BrowserDeviceId == input.BrowserDeviceId.Trim());
+            if (device == null) return Results.BadRequest(new { ok = false, error = "Telefono no enlazado con el programa" });
+            if (!IsAuthorized(request, device)) return Results.Json(new { ok = false, error = "Acceso del telefono no autorizado. Vuelve a enlazarlo." }, statusCode: 401);
+            if (!device.Active) return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
+            device.LastSeen = DateTime.UtcNow;
+            SaveDevices(devices);
+            return Results.Ok(new { ok = true, deviceId = device.Id, utc = DateTime.UtcNow });
+        }
     }
     catch (Exception exception)
     {
@@ -249,54 +264,57 @@ app.MapPost("/api/heartbeat", (HttpRequest request, HeartbeatInput input) =>
 });
 app.MapPost("/api/location", (HttpRequest request, LocationInput input) =>
 {
-    var devices = LoadDevices();
-    var device = devices.FirstOrDefault(item => item.BrowserDeviceId == input.BrowserDeviceId.Trim());
-    if (device == null) return Results.BadRequest(new { ok = false, error = "Telefono no enlazado con el programa" });
-    if (!IsAuthorized(request, device)) return Results.Json(new { ok = false, error = "Acceso del telefono no autorizado. Vuelve a enlazarlo." }, statusCode: 401);
-    if (!device.Active) return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
-
-    // Descarta mediciones imprecisas y saltos incompatibles con el movimiento.
-    // Esto evita que un camión parado aparezca a una velocidad falsa por el margen del GPS.
-    if (input.Accuracy is > 100)
-        return Results.Ok(new { ok = true, skipped = true, reason = "precision" });
-    if (live.TryGetValue(device.Id, out var previous))
+    lock (fileLock)
     {
-        var movedKm = DistanceKm(previous.Latitude, previous.Longitude, input.Latitude, input.Longitude);
-        var elapsedHours = Math.Max((DateTime.UtcNow - previous.ReceivedAt).TotalHours, 1.0 / 3600.0);
-        var calculatedKmh = movedKm / elapsedHours;
-        if (movedKm > 0.25 && calculatedKmh > 190)
-            return Results.Ok(new { ok = true, skipped = true, reason = "salto_gps" });
-        if (movedKm < 0.01 && input.SpeedKmh is null or < 3)
-            return Results.Ok(new { ok = true, skipped = true, reason = "sin_movimiento" });
+        var devices = LoadDevices();
+        var device = devices.FirstOrDefault(item => item.BrowserDeviceId == input.BrowserDeviceId.Trim());
+        if (device == null) return Results.BadRequest(new { ok = false, error = "Telefono no enlazado con el programa" });
+        if (!IsAuthorized(request, device)) return Results.Json(new { ok = false, error = "Acceso del telefono no autorizado. Vuelve a enlazarlo." }, statusCode: 401);
+        if (!device.Active) return Results.Json(new { ok = false, error = "Vehiculo pausado por el limite del plan", limitReached = true }, statusCode: 403);
+
+        // Descarta mediciones imprecisas y saltos incompatibles con el movimiento.
+        // Esto evita que un camión parado aparezca a una velocidad falsa por el margen del GPS.
+        if (input.Accuracy is > 100)
+            return Results.Ok(new { ok = true, skipped = true, reason = "precision" });
+        if (live.TryGetValue(device.Id, out var previous))
+        {
+            var movedKm = DistanceKm(previous.Latitude, previous.Longitude, input.Latitude, input.Longitude);
+            var elapsedHours = Math.Max((DateTime.UtcNow - previous.ReceivedAt).TotalHours, 1.0 / 3600.0);
+            var calculatedKmh = movedKm / elapsedHours;
+            if (movedKm > 0.25 && calculatedKmh > 190)
+                return Results.Ok(new { ok = true, skipped = true, reason = "salto_gps" });
+            if (movedKm < 0.01 && input.SpeedKmh is null or < 3)
+                return Results.Ok(new { ok = true, skipped = true, reason = "sin_movimiento" });
+        }
+
+        device.LastSeen = DateTime.UtcNow;
+        device.LastLocationAt = DateTime.UtcNow;
+        SaveDevices(devices);
+        var speeding = input.SpeedKmh is not null && device.MaxSpeedKmh > 0 && input.SpeedKmh > device.MaxSpeedKmh;
+        var record = new LocationRecord
+        {
+            DeviceId = device.Id,
+            BrowserDeviceId = input.BrowserDeviceId,
+            PairCode = device.PairCode,
+            Phone = device.Phone,
+            DriverName = device.DriverName,
+            Vehicle = device.Vehicle,
+            VehicleType = device.VehicleType,
+            Latitude = input.Latitude,
+            Longitude = input.Longitude,
+            SpeedKmh = input.SpeedKmh,
+            MaxSpeedKmh = device.MaxSpeedKmh,
+            Color = device.Color,
+            Speeding = speeding,
+            Accuracy = input.Accuracy,
+            Battery = input.Battery,
+            SentAt = input.SentAt ?? DateTime.UtcNow,
+            ReceivedAt = DateTime.UtcNow
+        };
+        live[device.Id] = record;
+        lock (fileLock) File.AppendAllText(historyFile, JsonSerializer.Serialize(record, historyJsonOptions) + Environment.NewLine);
+        return Results.Ok(new { ok = true, speeding });
     }
-
-    device.LastSeen = DateTime.UtcNow;
-    device.LastLocationAt = DateTime.UtcNow;
-    SaveDevices(devices);
-    var speeding = input.SpeedKmh is not null && device.MaxSpeedKmh > 0 && input.SpeedKmh > device.MaxSpeedKmh;
-    var record = new LocationRecord
-    {
-        DeviceId = device.Id,
-        BrowserDeviceId = input.BrowserDeviceId,
-        PairCode = device.PairCode,
-        Phone = device.Phone,
-        DriverName = device.DriverName,
-        Vehicle = device.Vehicle,
-        VehicleType = device.VehicleType,
-        Latitude = input.Latitude,
-        Longitude = input.Longitude,
-        SpeedKmh = input.SpeedKmh,
-        MaxSpeedKmh = device.MaxSpeedKmh,
-        Color = device.Color,
-        Speeding = speeding,
-        Accuracy = input.Accuracy,
-        Battery = input.Battery,
-        SentAt = input.SentAt ?? DateTime.UtcNow,
-        ReceivedAt = DateTime.UtcNow
-    };
-    live[device.Id] = record;
-    lock (fileLock) File.AppendAllText(historyFile, JsonSerializer.Serialize(record, historyJsonOptions) + Environment.NewLine);
-    return Results.Ok(new { ok = true, speeding });
 });
 
 List<Device> LoadDevices()
@@ -489,6 +507,11 @@ static double DistanceKm(double latitude1, double longitude1, double latitude2, 
             Math.Sin(longitudeDelta / 2) * Math.Sin(longitudeDelta / 2);
     return earthRadiusKm * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
 }
+// Los conductores y el programa solo se gestionan desde el panel de este equipo; los teléfonos usan pair, heartbeat y location.
+static ValueTask<object?> LocalOnly(EndpointFilterInvocationContext context, EndpointFilterDelegate next) =>
+    IPAddress.IsLoopback(context.HttpContext.Connection.RemoteIpAddress ?? IPAddress.None)
+        ? next(context)
+        : ValueTask.FromResult<object?>(Results.Json(new { ok = false, error = "Solo disponible desde este equipo" }, statusCode: 403));
 static bool IsAuthorized(HttpRequest request, Device device)
 {
     var header = request.Headers.Authorization.ToString();
