@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
-using AspNetJsonOption = Microsoft.AspNetCore.Http.Json.JsonOptions;
 
 /// <summary>
 /// Payload shape for one position report. Optional fields may be absent.

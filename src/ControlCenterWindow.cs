@@ -13,17 +13,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WpfApplication = System.Windows.Application;
-using WpfBorder = System.Windows.Controls.Border;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfCombo = System.Windows.Controls.ComboBox;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfButtons = System.Windows.MessageBoxButton;
-using WinSearchOption = System.IO.SearchOption;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WpfFileDialog = Microsoft.Win32.OpenFileDialog;
 
 /// <summary>
 /// Holds the eight selectable UI languages and their texts; "es" is the fallback for every lookup
