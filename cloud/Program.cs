@@ -82,11 +82,7 @@ app.MapPost("/api/auth/verify", async (HttpRequest request) =>
     catch (Exception ex) { return Results.BadRequest(new { ok = false, error = ex.Message }); }
 });
 
-app.MapGet("/", () =>
-{
-    var html = DashboardHtml();
-    return Results.Content(html, "text/html");
-});
+app.MapGet("/", () => Results.Content(DashboardHtml(), "text/html"));
 
 app.MapGet("/login.html", () => Results.Content(LoginHtml(), "text/html"));
 

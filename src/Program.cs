@@ -491,8 +491,8 @@ static string CreateAuthToken()
 }
 static string LocalNetwork()
 {
-    var namesApi = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
-    var address = namesApi.AddressList.FirstOrDefault(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip));
+    var hostEntry = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
+    var address = hostEntry.AddressList.FirstOrDefault(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip));
     return $"http://{address ?? IPAddress.Loopback}:3000";
 }
 static double DistanceKm(double latitude1, double longitude1, double latitude2, double longitude2)
