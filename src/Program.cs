@@ -312,7 +312,7 @@ app.MapPost("/api/location", (HttpRequest request, LocationInput input) =>
             ReceivedAt = DateTime.UtcNow
         };
         live[device.Id] = record;
-        lock (fileLock) File.AppendAllText(historyFile, JsonSerializer.Serialize(record, historyJsonOptions) + Environment.NewLine);
+        File.AppendAllText(historyFile, JsonSerializer.Serialize(record, historyJsonOptions) + Environment.NewLine);
         return Results.Ok(new { ok = true, speeding });
     }
 });
